@@ -17,7 +17,16 @@ using System.Text.RegularExpressions;
 using MelonLoader;
 using MelonLoader.Utils;
 
+[assembly: MelonInfo(typeof(ModDoctor.Main), "Mod Doctor", "1.0.0", "EldeLio")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+
 namespace ModDoctor;
+
+/// <summary>
+/// Level 2 is a problem, 1 a warning and 0 the all-clear; Write maps them to the [PROBLEM],
+/// [WARNING] and [OK] prefixes.
+/// </summary>
+sealed class Finding { public int Level; public string Title, Fix; }
 
 /// <summary>
 /// Every member except the MelonLoader overrides is static, so each rerun clears and refills the
