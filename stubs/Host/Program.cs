@@ -41,10 +41,11 @@ public sealed class Game
         }
     }
 
-    // Loads the "Main" scene and steps unscaled time one second a frame for the given seconds.
-    public void LoadMainAndWait(float seconds)
+    public void LoadMain() => Melon.OnSceneWasLoaded(1, "Main");
+
+    // Steps unscaled time one second a frame for the given seconds.
+    public void Wait(float seconds)
     {
-        Melon.OnSceneWasLoaded(1, "Main");
         for (var end = UnityEngine.Time.unscaledTime + seconds; UnityEngine.Time.unscaledTime < end;)
         {
             UnityEngine.Time.unscaledTime += 1f;
@@ -97,7 +98,8 @@ public static class Program
         foreach (var (app, _) in game.Apps)
             Console.WriteLine($"Phone app: {app.AppTitle} (icon label {app.IconLabel}, icon sprite: {(app.IconSprite != null ? "yes" : "no")})");
         Print("App screen", game);
-        game.LoadMainAndWait(61);
+        game.LoadMain();
+        game.Wait(61);
         Print("App screen after the recheck", game);
         var click = Array.IndexOf(args, "--click");
         if (click > 0 && click + 1 < args.Length)
