@@ -91,8 +91,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; } = null!;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public class Font : Object { }
