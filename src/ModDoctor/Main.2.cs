@@ -254,8 +254,8 @@ namespace ModDoctor
             {
                 // The most recently written .log file in the Logs folder is used; Latest.log is
                 // only the fallback when that folder has none.
-                var logs = new DirectoryInfo(Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Logs"))
-                               .GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
+                var dir = new DirectoryInfo(Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Logs"));
+                var logs = !dir.Exists ? null : dir.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
                 string txt;
                 if (logs != null) txt = ReadShared(logs.FullName);
                 else
@@ -282,7 +282,7 @@ namespace ModDoctor
                         failed.Add((Short(m.Groups[1].Value, 60),
                             "The mod is probably built for a different game or MelonLoader version, or needs another mod. Update it, or check its page for what it needs."));
 
-                    var c = Regex.Match(l, @"\[([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
+                    var c = Regex.Match(l, @"\[(?![0-9:.]+\])([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
                     // The inc prefix keeps incompatibility keys apart from load-failure keys in
                     // the shared set, so one mod can be reported under both.
                     if (c.Success && seen.Add("inc" + c.Groups[1].Value))

@@ -167,7 +167,7 @@ public sealed class Main : MelonMod
             foreach (var old in lockers)
                 if (HasBlock(old))
                     Add(2, $"{Pretty(old)} is already in {pack}",
-                        $"Delete {string.Join(", ", names[old])} from Mods. {pack} already has it, and having both doubles items in shops and causes errors.");
+                        $"Delete {string.Join(", ", names[old].Where(f => !Bundled(old, f)))} from Mods. {pack} already has it, and having both doubles items in shops and causes errors.");
         }
 
         // 4. Dependencies
@@ -247,7 +247,7 @@ public sealed class Main : MelonMod
             var dir = new DirectoryInfo(Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Logs"));
             // The newest .log in Logs by last write time; when there is none, Latest.log in the
             // loader directory is tried, and if that is absent both lists stay empty.
-            var latest = dir.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
+            var latest = !dir.Exists ? null : dir.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
             string text;
             if (latest != null) text = ReadShared(latest.FullName);
             else
@@ -289,7 +289,7 @@ public sealed class Main : MelonMod
                 // characters.
                 if (m.Success && seen.Add(m.Groups[1].Value))
                     failed.Add((Short(m.Groups[1].Value, 60), "The mod is probably built for a different game or MelonLoader version, or needs another mod. Update it, or check its page for what it needs."));
-                var inc = Regex.Match(l, @"\[([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
+                var inc = Regex.Match(l, @"\[(?![0-9:.]+\])([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
                 // The "inc" prefix keeps these keys apart from load-failure names in the shared
                 // seen set.
                 if (inc.Success && seen.Add("inc" + inc.Groups[1].Value))

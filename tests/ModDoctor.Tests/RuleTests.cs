@@ -33,7 +33,7 @@ public class RuleTests
     [Fact]
     public void Load_failures_skip_could_not_load_inside_a_warning_block()
     {
-        Assert.Equal(new[] { "fail Loud", "fail Shown.dll", "fail OldMod" }, Parse(new[]
+        Assert.Equal(new[] { "fail Loud", "fail Shown.dll", "fail OldMod", "fail NewMod" }, Parse(new[]
         {
             T(1) + " [WARNING] Something went sideways",
             "  Could not load file or assembly 'Quiet, Version=1.0.0.0'",
@@ -42,6 +42,8 @@ public class RuleTests
             T(3) + " [WARNING] Failed to load Melon: Shown.dll",
             T(4) + " [ERROR] Failed to load Melon: Shown.dll",
             "  [OldMod] is not compatible with this game",
+            T(5) + " [NewMod] is not compatible with this game",
+            T(6) + " [NewMod] is not compatible with this game",
         }));
     }
 
