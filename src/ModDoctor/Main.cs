@@ -35,7 +35,7 @@ sealed class Finding { public int Level; public string Title, Fix; }
 public sealed class Main : MelonMod
 {
     // Packs that already contain older single mods; having both installed is a problem.
-    private static readonly (string marker, string pack, string[] lockers)[] Packs =
+    private static readonly (string marker, string pack, string[] singles)[] Packs =
     {
         ("HoldTheFort", "Fortify Your Base",
             new[] { "EldeLio.GameRoom", "EldeLio.PlayerPiano", "EldeLio.HomeBar", "EldeLio.HomeGym",
@@ -159,13 +159,13 @@ public sealed class Main : MelonMod
                 string.Join(", ", names.Where(k => k.Key.StartsWith("S1API", StringComparison.OrdinalIgnoreCase)).SelectMany(k => k.Value)) + ".");
 
         // 3. Old split-pack files next to a pack that already has it
-        foreach (var (marker, pack, lockers) in Packs)
+        foreach (var (marker, pack, singles) in Packs)
         {
-            // The marker only needs an assembly name present, but a locker needs a standalone file
-            // via HasBlock, so a copy bundled inside the pack is not flagged.
+            // The marker only needs an assembly name present, but a single mod needs a standalone
+            // file via HasStandalone, so a copy bundled inside the pack is not flagged.
             if (!HasAsm(marker)) continue;
-            foreach (var old in lockers)
-                if (HasBlock(old))
+            foreach (var old in singles)
+                if (HasStandalone(old))
                     Add(2, $"{Pretty(old)} is already in {pack}",
                         $"Delete {string.Join(", ", names[old].Where(f => !Bundled(old, f)))} from Mods. {pack} already has it, and having both doubles items in shops and causes errors.");
         }
@@ -231,10 +231,10 @@ public sealed class Main : MelonMod
         Found.Sort((a, b) => b.Level.CompareTo(a.Level));
         Write(dlls, names, ml);
 
-        // HasAsm is true even if only bundled copies exist, while HasBlock needs at least one
+        // HasAsm is true even if only bundled copies exist, while HasStandalone needs at least one
         // standalone file.
         bool HasAsm(string asm) => names.ContainsKey(asm);
-        bool HasBlock(string asm) => names.TryGetValue(asm, out var files) && files.Any(f => !Bundled(asm, f));
+        bool HasStandalone(string asm) => names.TryGetValue(asm, out var files) && files.Any(f => !Bundled(asm, f));
     }
 
     // ----- the log -----
@@ -252,9 +252,9 @@ public sealed class Main : MelonMod
             if (latest != null) text = ReadShared(latest.FullName);
             else
             {
-                var mld = Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Latest.log");
-                if (!File.Exists(mld)) return;
-                text = ReadShared(mld);
+                var latestLog = Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Latest.log");
+                if (!File.Exists(latestLog)) return;
+                text = ReadShared(latestLog);
             }
             Parse(text, failed, spam);
         }
@@ -326,9 +326,9 @@ public sealed class Main : MelonMod
             var culpritCount = new Dictionary<string, Dictionary<string, int>>();
             // Counts plain (non-error) lines per source and masked text.
             var fromSource = new Dictionary<string, (int count, string label, string exact)>();
-            string since = "";
+            string lastSource = "";
             // -1 means no plain mod message has been seen yet.
-            double sinceT = -1;
+            double lastSourceT = -1;
             foreach (var (t, first, rest) in msgs)
             {
                 // Leading [ERROR] and [WARNING] tags are stripped first, so "[ERROR] [MyMod] boom"
@@ -336,7 +336,7 @@ public sealed class Main : MelonMod
                 var head = Regex.Match(Regex.Replace(first, @"^(?:\[(?:ERROR|WARNING)\]\s*)+", ""), @"^\[([^\]]+)\]").Groups[1].Value;      // the mod that reported it
                 // Untagged lines and Unity, Il2Cpp or bare level tags are not treated as a
                 // reporting mod.
-                bool unityC = string.IsNullOrEmpty(head) || head.StartsWith("Unity") || head == "ERROR" || head == "WARNING" || head.StartsWith("Il2Cpp");
+                bool unityLike = string.IsNullOrEmpty(head) || head.StartsWith("Unity") || head == "ERROR" || head == "WARNING" || head.StartsWith("Il2Cpp");
                 bool isErr = first.Contains("[ERROR]") || first.Contains("[Unity Error]") || first.Contains("Exception");
                 bool isWarn = first.Contains("[WARNING]") || first.Contains("[Unity Warning]");
                 var all = first + " " + string.Join(" ", rest);
@@ -350,21 +350,21 @@ public sealed class Main : MelonMod
                     // "ScheduleOne.NPCs.NPC.Awake".
                     var method = rest.Where(m => m.StartsWith("at ScheduleOne.") || m.StartsWith("at Il2CppScheduleOne.")).Select(m => Regex.Replace(m[3..], @"\s*[\(\[].*$", "")).FirstOrDefault() ?? "";
                     // The first frame outside every gameNs prefix is taken to be mod code.
-                    var fromGame = rest.Where(m => m.StartsWith("at ") && !gameNs.Any(g => m[3..].StartsWith(g))).Select(m => Regex.Replace(m[3..], @"\s*[\(\[].*$", "")).FirstOrDefault() ?? "";
+                    var modFrame = rest.Where(m => m.StartsWith("at ") && !gameNs.Any(g => m[3..].StartsWith(g))).Select(m => Regex.Replace(m[3..], @"\s*[\(\[].*$", "")).FirstOrDefault() ?? "";
                     // "MyMod.Spawner.Run" blames "MyMod"; with no such frame, the reporting tag is
                     // used unless it is Unity-like.
-                    var culprit = fromGame.Length > 0 ? fromGame.Split('.')[0] : (!unityC ? head : "");
-                    var label = (exType.Length > 0 ? exType : Regex.Replace(first, @"^\[[^\]]+\]\s*", "")) + (method.Length > 0 ? " in " + method : "") + (fromGame.Length > 0 ? " from " + fromGame : "");
+                    var culprit = modFrame.Length > 0 ? modFrame.Split('.')[0] : (!unityLike ? head : "");
+                    var label = (exType.Length > 0 ? exType : Regex.Replace(first, @"^\[[^\]]+\]\s*", "")) + (method.Length > 0 ? " in " + method : "") + (modFrame.Length > 0 ? " from " + modFrame : "");
                     // Runs of digits, dots, commas and minus signs become "#", so messages that
                     // differ only in ids or coordinates share one key.
-                    var key = Regex.Replace(first + "|" + exType + "|" + method + "|" + fromGame, @"[-0-9.,]+", "#");
+                    var key = Regex.Replace(first + "|" + exType + "|" + method + "|" + modFrame, @"[-0-9.,]+", "#");
 
                     // A plain message at 10.00 s followed by an error at 10.10 s credits that
                     // source, but an error at 10.20 s does not; negative gaps are rejected.
-                    if (sinceT >= 0 && t - sinceT >= 0 && t - sinceT <= 0.15)
+                    if (lastSourceT >= 0 && t - lastSourceT >= 0 && t - lastSourceT <= 0.15)
                     {
                         if (!culpritCount.TryGetValue(key, out var cc)) culpritCount[key] = cc = new();
-                        cc[since] = cc.TryGetValue(since, out var n) ? n + 1 : 1;
+                        cc[lastSource] = cc.TryGetValue(lastSource, out var n) ? n + 1 : 1;
                     }
 
                     // Later sightings only add to the count, except that an empty or "probably"
@@ -373,11 +373,11 @@ public sealed class Main : MelonMod
                         ? (e.count + 1, (e.mod.Length == 0 || e.mod.StartsWith("probably")) && culprit.Length > 0 && !culprit.StartsWith("probably") ? culprit : (e.mod.Length == 0 ? culprit : e.mod), e.exact)
                         : (1, culprit, label);
                 }
-                else if (!unityC && !isErr && !isWarn)
+                else if (!unityLike && !isErr && !isWarn)
                 {
                     // A plain message from a mod becomes the new candidate source for errors that
                     // follow it.
-                    since = head; sinceT = t;
+                    lastSource = head; lastSourceT = t;
                     var mk = head + "|" + Regex.Replace(first, @"[-0-9.,]+", "#");
                     fromSource[mk] = fromSource.TryGetValue(mk, out var e2) ? (e2.count + 1, e2.label, e2.exact) : (1, head, Regex.Replace(first, @"^\[[^\]]+\]\s*", ""));
                 }
@@ -385,18 +385,18 @@ public sealed class Main : MelonMod
 
             // Broken spawned NPCs throw from game code, so the loudest pattern can match several mods. A busy NPC
             // system's own entry is allowed to point at the mod doing the spawning.
-            string? npcMod = null; int npcMul = 0;
+            string? npcMod = null; int npcCount = 0;
             // A candidate needs at least 3 credits and at least 80% of the pattern's count, so 100
-            // errors need 80. npcMod ends as the last qualifier, and npcMul as the largest count.
+            // errors need 80. npcMod ends as the last qualifier, and npcCount as the largest count.
             foreach (var (key, v) in repeated)
                 if (v.exact.Contains("ScheduleOne.NPCs") && culpritCount.TryGetValue(key, out var cnt) && cnt.Count > 0)
                 {
                     var best = cnt.OrderByDescending(q => q.Value).First();
-                    if (best.Value >= 3 && best.Value >= v.count * 0.8) { npcMod = best.Key; npcMul = Math.Max(npcMul, v.count); }
+                    if (best.Value >= 3 && best.Value >= v.count * 0.8) { npcMod = best.Key; npcCount = Math.Max(npcCount, v.count); }
                 }
 
             if (npcMod != null)
-                spam.Add(($"{npcMul} NPC(s) from {npcMod} failed to set up",
+                spam.Add(($"{npcCount} NPC(s) from {npcMod} failed to set up",
                     $"The game's own NPC set-up broke on people this mod added, the moment it made them. Broken NPCs keep throwing errors while they walk around. Update or remove {npcMod}."));
 
             // Looks at the five most repeated messages; since they are sorted, the loop stops at
