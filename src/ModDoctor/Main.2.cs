@@ -42,7 +42,7 @@ namespace ModDoctor
         static float _recheckAt = -1f;
 
         // Bundle assemblies and the standalone mods each of them already contains.
-        static readonly (string asm, string who, string[] packs)[] Packs =
+        static readonly (string asm, string who, string[] singles)[] Packs =
         {
             ("HoldTheFort", "Fortify Your Base", new[] {
                 "EldeLio.GameRoom", "EldeLio.PlayerPiano", "EldeLio.HomeBar",
@@ -55,7 +55,7 @@ namespace ModDoctor
                 "EldeLio.VapeLab"}),
         };
         // mod -> assembly it requires, and that assembly's display name
-        static readonly (string mod, string needs, string reason)[] Needs =
+        static readonly (string mod, string needs, string name)[] Needs =
         {
             ("EldeLio.EndOfTheWorld", "HoldTheFort", "Fortify Your Base"),
         };
@@ -152,18 +152,18 @@ namespace ModDoctor
                     string.Join(", ", names.Where(k => k.Key.StartsWith("S1API", StringComparison.OrdinalIgnoreCase)).SelectMany(k => k.Value)) + ".");
 
             // ---- a bundle together with a mod it already contains
-            foreach (var (asm, who, packs) in Packs)
+            foreach (var (asm, who, singles) in Packs)
                 if (Has(asm))
-                    foreach (var p in packs)
+                    foreach (var p in singles)
                         if (Has(p))
                             Add(2, Pretty(p) + " is already in " + who,
                                 $"Delete {string.Join(", ", names[p])} from Mods. {who} already has it, and having both doubles items in shops and causes errors.");
 
             // A mod whose required assembly is absent is a problem. The fix names that mod's own
             // files so the user can remove it instead.
-            foreach (var (mod, other, why) in Needs)
+            foreach (var (mod, other, name) in Needs)
                 if (Has(mod) && !Has(other))
-                    Add(2, Pretty(mod) + " needs " + why, $"Install {why} too, or remove {string.Join(", ", names[mod])}.");
+                    Add(2, Pretty(mod) + " needs " + name, $"Install {name} too, or remove {string.Join(", ", names[mod])}.");
 
             // Two or more files resolving to the same assembly name mean the same mod would be
             // loaded more than once.
@@ -255,14 +255,14 @@ namespace ModDoctor
                 // The most recently written .log file in the Logs folder is used; Latest.log is
                 // only the fallback when that folder has none.
                 var dir = new DirectoryInfo(Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Logs"));
-                var logs = !dir.Exists ? null : dir.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
+                var latest = !dir.Exists ? null : dir.GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
                 string txt;
-                if (logs != null) txt = ReadShared(logs.FullName);
+                if (latest != null) txt = ReadShared(latest.FullName);
                 else
                 {
-                    string latest = Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Latest.log");
-                    if (!File.Exists(latest)) return;           // nothing written yet - nothing to read
-                    txt = ReadShared(latest);
+                    string latestLog = Path.Combine(MelonEnvironment.MelonLoaderDirectory, "Latest.log");
+                    if (!File.Exists(latestLog)) return;           // nothing written yet - nothing to read
+                    txt = ReadShared(latestLog);
                 }
                 // Splitting on \n leaves a trailing \r on Windows line endings, which the Trim
                 // below removes.
@@ -282,15 +282,15 @@ namespace ModDoctor
                         failed.Add((Short(m.Groups[1].Value, 60),
                             "The mod is probably built for a different game or MelonLoader version, or needs another mod. Update it, or check its page for what it needs."));
 
-                    var c = Regex.Match(l, @"\[(?![0-9:.]+\])([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
+                    var inc = Regex.Match(l, @"\[(?![0-9:.]+\])([^\]]+)\].*(?:is not compatible|Incompatible|requires a newer)", RegexOptions.IgnoreCase);
                     // The inc prefix keeps incompatibility keys apart from load-failure keys in
                     // the shared set, so one mod can be reported under both.
-                    if (c.Success && seen.Add("inc" + c.Groups[1].Value))
-                        failed.Add((c.Groups[1].Value, "MelonLoader says it isn't compatible with this game version. Update it."));
+                    if (inc.Success && seen.Add("inc" + inc.Groups[1].Value))
+                        failed.Add((inc.Groups[1].Value, "MelonLoader says it isn't compatible with this game version. Update it."));
                 }
 
                 // Group repeated error/warning lines; the most frequent ones seen at least 50 times become warnings.
-                var n = new Dictionary<string, (int n, string src, string msg)>();
+                var repeated = new Dictionary<string, (int n, string src, string msg)>();
                 foreach (var raw in lines)
                 {
                     string l = raw.Trim();
@@ -308,11 +308,11 @@ namespace ModDoctor
                     // and "Index 12 out of range" share one key. The first message seen for a key
                     // is kept for display.
                     string key = Regex.Replace(body, @"[-0-9.,]+", "#");
-                    n[key] = n.TryGetValue(key, out var cur) ? (cur.n + 1, cur.src, cur.msg) : (1, src, body);
+                    repeated[key] = repeated.TryGetValue(key, out var cur) ? (cur.n + 1, cur.src, cur.msg) : (1, src, body);
                 }
                 // Only the five most frequent keys are considered. Because they arrive in
                 // descending order, the loop stops at the first one under 50.
-                foreach (var kv in n.OrderByDescending(k => k.Value.n).Take(5))
+                foreach (var kv in repeated.OrderByDescending(k => k.Value.n).Take(5))
                 {
                     if (kv.Value.n < 50) break;
                     // Generic tags such as Unity..., ERROR or WARNING, or no tag at all, don't
