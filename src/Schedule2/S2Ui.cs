@@ -17,13 +17,13 @@ namespace Schedule2
 
         internal static (GameObject go, Button button, Text label) ButtonWithLabel(
             string name, string label, Transform parent, Color bgColor,
-            float Width, float Height)
+            float width, float height)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
 
             var rt  = go.AddComponent<RectTransform>();
-            rt.sizeDelta = new Vector2(Width, Height);
+            rt.sizeDelta = new Vector2(width, height);
 
             var img = go.AddComponent<Image>();
             img.color = bgColor;
